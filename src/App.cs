@@ -173,6 +173,8 @@ public class App : Application
             }
 
             RegisterHotkey(_primaryHotkey);
+
+            if (GlobalAppData.InitialUrl != null) await ParseAuthUrl(GlobalAppData.InitialUrl);
         }
         var activatable = Application.Current?.TryGetFeature<IActivatableLifetime>();
         if (activatable != null)

@@ -122,63 +122,71 @@ public static class SessionService
             var json = File.ReadAllText(FilePath);
             var data = System.Text.Json.JsonSerializer.Deserialize<SessionData>(json);
 
-            try
+            await SetSessionIntoGlobal(data);
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Restores a session from saved data, or from a sign-in link's tokens, into GlobalState.
+    /// </summary>
+    public static async Task SetSessionIntoGlobal(SessionData? data)
+    {
+        try
+        {
+            var supabase = await SupabaseService.GetClient();
+
+            if (supabase == null)
+                throw new Exception("Supabase client is not initialized.");
+
+            if (data != null)
             {
-                var supabase = await SupabaseService.GetClient();
+                // Check if tokens are not null before using them
+                if (data?.AccessToken == null || data?.RefreshToken == null)
+                    throw new Exception("Access token is null.");
 
-                if (supabase == null)
-                    throw new Exception("Supabase client is not initialized.");
+                // State takes its tokens from the returned session, which may differ from
+                // those saved.
+                var session = await supabase.Auth.SetSession(data?.AccessToken, data?.RefreshToken);
+                Console.WriteLine("Session restored from disk." + session);
 
-                if (data != null)
+                // A rejected or expired session removes the file and clears the signed-in
+                // state.
+                if (session == null || session.User == null || session.Expired())
                 {
-                    // Check if tokens are not null before using them
-                    if (data?.AccessToken == null || data?.RefreshToken == null)
-                        throw new Exception("Access token is null.");
-
-                    // State takes its tokens from the returned session, which may differ from
-                    // those saved.
-                    var session = await supabase.Auth.SetSession(data?.AccessToken, data?.RefreshToken);
-                    Console.WriteLine("Session restored from disk." + session);
-
-                    // A rejected or expired session removes the file and clears the signed-in
-                    // state.
-                    if (session == null || session.User == null || session.Expired())
-                    {
-                        RemoveSession();
-                        return;
-                    }
-
-                    GlobalState.AccessToken = session.AccessToken;
-                    GlobalState.RefreshToken = session.RefreshToken;
-                    GlobalState.UserId = session.User.Id;
-                    GlobalState.UserEmail = session.User.Email;
-
-                    session.User.UserMetadata.TryGetValue("full_name", out var name);
-                    // Falls back to "User" when the profile has no full_name.
-                    GlobalState.UserName = name?.ToString() ?? "User";
-
-                    GlobalState.ExpireAt = session.ExpiresAt();
-                    GlobalState.IsLoggedIn = true;
-
-                    var meta = GetAppMetadata(GlobalState.AccessToken ?? string.Empty);
-                    if (meta != null)
-                    {
-                        GlobalState.CurrentPlan = meta.PlanName;
-                        GlobalState.IsProStatus = meta.IsPro;
-                        if (DateTime.TryParse(meta.CurrentPeriodEnd, out var parsedDate))
-                            GlobalState.ExpiryDate = parsedDate;
-                    }
+                    RemoveSession();
+                    return;
                 }
-            }
-            catch (Exception)
-            {
-                // A missing client, a missing token or a service error also discards the saved
-                // session.
-                RemoveSession();
+
+                GlobalState.AccessToken = session.AccessToken;
+                GlobalState.RefreshToken = session.RefreshToken;
+                GlobalState.UserId = session.User.Id;
+                GlobalState.UserEmail = session.User.Email;
+
+                session.User.UserMetadata.TryGetValue("full_name", out var name);
+                // Falls back to "User" when the profile has no full_name.
+                GlobalState.UserName = name?.ToString() ?? "User";
+
+                GlobalState.ExpireAt = session.ExpiresAt();
+                GlobalState.IsLoggedIn = true;
+
+                var meta = GetAppMetadata(GlobalState.AccessToken ?? string.Empty);
+                if (meta != null)
+                {
+                    GlobalState.CurrentPlan = meta.PlanName;
+                    GlobalState.IsProStatus = meta.IsPro;
+                    if (DateTime.TryParse(meta.CurrentPeriodEnd, out var parsedDate))
+                        GlobalState.ExpiryDate = parsedDate;
+                }
             }
         }
         catch (Exception)
         {
+            // A missing client, a missing token or a service error also discards the saved
+            // session.
+            RemoveSession();
         }
     }
 

@@ -574,6 +574,7 @@ namespace PriraRen.Views
             // Key bindings --------------------------------------------------
             // --- Key UP ---
             KeyUp += OverlayWindow_KeyUp;
+            SelectionCompleted += OpenEditor;
 
             // --- Window opened: suppress native cursor and show custom ---
             Opened += OverlayWindow_Opened;
@@ -744,7 +745,7 @@ namespace PriraRen.Views
             SelectionRect.IsVisible = false;
             UpdateMask(null);
 
-            // Signal that the full-screen area has been selected; OverlayController will handle screen capture
+            // Signal that the full-screen area has been selected; OpenEditor crops it and opens the editor
             SelectionCompleted?.Invoke(rect);
         }
 
@@ -1368,9 +1369,14 @@ namespace PriraRen.Views
             // Subscribers receive the rectangle in canvas DIPs relative to the window origin,
             // before any cropping is done.
             SelectionCompleted?.Invoke(rect);
+        }
 
-            // The crop and editor launch are posted, so they run after this release handler
-            // returns and after SelectionCompleted handlers have run.
+        /// <summary>
+        /// Handles SelectionCompleted (a release or Ctrl+A). The crop and editor launch are posted,
+        /// so they run after the raising handler returns.
+        /// </summary>
+        private void OpenEditor(Rect rect)
+        {
             Dispatcher.UIThread.Post(async () =>
             {
                 // Hide the mask before hiding the overlay

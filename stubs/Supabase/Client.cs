@@ -1,7 +1,8 @@
 // Stand-in for the Supabase client library, which NuGet does not serve here. The sign-in service
 // itself is not rebuilt: a session is taken as handed in, and its user and expiry are read from
 // the access token's own claims (sub, email, user_metadata, exp). A token that is not a JWT is
-// refused. Only the members PriraRen calls are here.
+// refused, and so is one that claims a paid plan (is_pro), which only the service could vouch for.
+// Only the members PriraRen calls are here.
 using System.Text;
 using System.Text.Json;
 
@@ -33,6 +34,11 @@ public class Auth
         payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
         using var claims = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
         var root = claims.RootElement;
+
+        // Without the service no signature can be checked, so no paid plan is taken on trust.
+        if (root.TryGetProperty("app_metadata", out var app) && app.TryGetProperty("is_pro", out var isPro)
+            && isPro.ValueKind == JsonValueKind.True)
+            throw new UnauthorizedAccessException("The stand-in cannot vouch for a paid plan.");
 
         var metadata = new Dictionary<string, object>();
         if (root.TryGetProperty("user_metadata", out var meta) && meta.ValueKind == JsonValueKind.Object)
