@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using PriraRen;
 
 [assembly: AvaloniaTestApplication(typeof(PriraRen.Tests.TestAppBuilder))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PriraRen.Tests;
 
@@ -18,8 +19,9 @@ public static class TestAppBuilder
     [ModuleInitializer]
     internal static void UseFreshFolders()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataFolder, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataFolder, "data"));
+        // The folders must exist: Environment.GetFolderPath answers "" for a missing one.
+        foreach (var (variable, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+            Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(DataFolder, folder)).FullName);
     }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
