@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using Amazon.S3;
 using Amazon.S3.Model;
 using System.Windows.Input;
+using CommunityToolkit.Mvvm.Input;
 using System.Text.Json;
 using Avalonia.Media.Imaging;
 using System.IO.Pipes;
@@ -203,7 +204,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
         {
             var config = new AmazonS3Config
             {
-                ServiceURL = $"https://{_accountId}.r2.cloudflarestorage.com",
+                ServiceURL = Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT") ?? $"https://{_accountId}.r2.cloudflarestorage.com",
                 ForcePathStyle = true
             };
             _s3Client = new AmazonS3Client(_accessKey, _secretKey, config);
@@ -410,7 +411,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
         await LoadSettingsAsync(); // Ensure we have the latest settings
         var config = new AmazonS3Config
         {
-            ServiceURL = $"https://{AccountId}.r2.cloudflarestorage.com",
+            ServiceURL = Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT") ?? $"https://{AccountId}.r2.cloudflarestorage.com",
             ForcePathStyle = true
         };
 
@@ -447,7 +448,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
         await LoadSettingsAsync(); // Ensure we have the latest settings
         var config = new AmazonS3Config
         {
-            ServiceURL = $"https://{AccountId}.r2.cloudflarestorage.com",
+            ServiceURL = Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT") ?? $"https://{AccountId}.r2.cloudflarestorage.com",
             ForcePathStyle = true
         };
 
@@ -494,7 +495,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
     }
 
     // Basic encryption method
-    private static string Encrypt(string plainText)
+    internal static string Encrypt(string plainText)
     {
         if (string.IsNullOrEmpty(plainText)) return plainText;
 
@@ -521,7 +522,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
     }
 
     // Basic decryption method
-    private static string Decrypt(string cipherText)
+    internal static string Decrypt(string cipherText)
     {
         if (string.IsNullOrEmpty(cipherText)) return cipherText;
 
