@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PriraRen.Views.Storages;
+
+public partial class Priraren : UserControl
+{
+    public Priraren()
+    {
+        InitializeComponent();
+    }
+}
