@@ -1,0 +1,131 @@
+using System.Reflection;
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using PriraRen.ViewModels.Storages;
+using PriraRen.Views;
+using Xunit;
+
+namespace PriraRen.Tests;
+
+/// <summary>
+/// The Hotkey and Settings tabs. The storage tests need the S3/R2 stand-in (stubs/S3/start.sh)
+/// with AWS_ENDPOINT_URL_S3 and PRIRAREN_R2_ENDPOINT pointing at it and a bucket named
+/// "priraren-test"; any access key and secret key are accepted.
+/// </summary>
+public class SettingsTests
+{
+    private const string Bucket = "priraren-test";
+
+    private static (uint Modifiers, uint VirtualKey) ParseHotkey(string hotkey)
+    {
+        var args = new object?[] { hotkey, null, null };
+        var parse = typeof(App).GetMethod("ParseHotkey", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.True((bool)parse.Invoke(App.CurrentApp, args)!);
+        return ((uint)args[1]!, (uint)args[2]!);
+    }
+
+    /// <summary>
+    /// Runs a storage's Test Connection and waits until its button reads "Test Connection" again.
+    /// </summary>
+    private static async Task TestConnection(ICommand command, Func<string> buttonText)
+    {
+        command.Execute(null);
+        for (var i = 0; i < 200 && buttonText() != "Test Connection"; i++) await Task.Delay(50);
+    }
+
+    [AvaloniaFact]
+    public void DefaultHotkeyIsCtrlAndTheDigitKey()
+    {
+        Assert.Equal((0x0002u, 0x35u), ParseHotkey(new Settings().PrimaryHotkey));
+    }
+
+    [AvaloniaFact]
+    public void RecordedChordIsShownSavedAndParsed()
+    {
+        var window = new Window { Content = new HotkeyView(), Width = 500, Height = 200 };
+        window.Show();
+        var record = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "RecordButton");
+        var centre = record.TranslatePoint(new Point(record.Bounds.Width / 2, record.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        window.KeyPress(Key.K, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.K, "K");
+
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "HotkeyText");
+        Assert.Equal("Ctrl + Shift + K", shown.Text);
+        var saved = new SettingsStorage().GetPrimaryHotkey();
+        Assert.Equal("Ctrl + Shift + K", saved);
+        Assert.Equal((0x0006u, 0x4Bu), ParseHotkey(saved));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task S3TestConnectionFailsOnEmptyFieldOrMissingBucket()
+    {
+        Assert.NotNull(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3"));
+        var s3 = new AmazonS3Model { BucketName = Bucket, Region = "us-east-1", AccessKey = "test", SecretKey = "" };
+        await TestConnection(s3.TestConnectionCommand, () => s3.TestButtonText);
+        Assert.True(s3.ShowFailure);
+
+        s3.SecretKey = "secret";
+        s3.BucketName = "no-such-bucket";
+        await TestConnection(s3.TestConnectionCommand, () => s3.TestButtonText);
+        Assert.True(s3.ShowFailure);
+        Assert.False(s3.ShowSuccess);
+        Assert.False(new SettingsStorage().GetS3IsEnabled());
+    }
+
+    [AvaloniaFact]
+    public async Task R2TestConnectionSucceedsOnlyWithEveryFieldAndTheBucket()
+    {
+        Assert.NotNull(Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT"));
+        var r2 = new CloudflareR2Model();
+        r2.BucketName = Bucket;
+        r2.AccountId = "account";
+        r2.AccessKey = "test";
+        await TestConnection(r2.TestConnectionCommand, () => r2.TestButtonText);
+        Assert.True(r2.IsNotConnected);
+
+        r2.SecretKey = "secret";
+        r2.BucketName = "no-such-bucket";
+        await TestConnection(r2.TestConnectionCommand, () => r2.TestButtonText);
+        Assert.True(r2.IsNotConnected);
+        Assert.False(new SettingsStorage().GetR2IsEnabled());
+
+        r2.BucketName = Bucket;
+        await TestConnection(r2.TestConnectionCommand, () => r2.TestButtonText);
+        Assert.True(r2.IsConnected);
+        Assert.True(r2.IsEnabled);
+        Assert.True(new SettingsStorage().GetR2IsEnabled());
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsRoundTripKeepsTheSecretEncrypted()
+    {
+        var s3 = new AmazonS3Model { BucketName = Bucket, Region = "us-east-1", AccessKey = "test", SecretKey = "s3-secret" };
+        await TestConnection(s3.TestConnectionCommand, () => s3.TestButtonText);
+        Assert.True(s3.ShowSuccess);
+
+        var saved = new SettingsStorage().Load().S3;
+        Assert.True(saved.IsEnabled);
+        Assert.Equal(Bucket, saved.Bucket);
+        Assert.NotEqual("s3-secret", saved.SecretKey);
+        var reloaded = new AmazonS3Model();
+        Assert.Equal((Bucket, "us-east-1", "test", "s3-secret"),
+            (reloaded.BucketName, reloaded.Region, reloaded.AccessKey, reloaded.SecretKey));
+        Assert.True(reloaded.IsConnected);
+
+        var prirarenStorage = PrirarenViewModel.Current;
+        prirarenStorage.SelectedSnapAutoRemoveOption = prirarenStorage.SnapAutoRemoveOptions.Single(o => o.Value == 3);
+        Assert.Equal(3, new SettingsStorage().GetSnapAutoRemove());
+
+        reloaded.DeleteConnectionCommand.Execute(null);
+        for (var i = 0; i < 100 && new SettingsStorage().GetS3IsEnabled(); i++) await Task.Delay(50);
+        Assert.Equal("", new AmazonS3Model().BucketName);
+        Assert.False(new SettingsStorage().GetS3IsEnabled());
+    }
+}
