@@ -16,7 +16,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using PriraRen.Services;
 using PriraRen.ViewModels;
 using Path = System.IO.Path;
 using Size = Avalonia.Size;

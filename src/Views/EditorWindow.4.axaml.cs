@@ -8,6 +8,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using System;
 using System.Net.Http;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PriraRen.Views;
 

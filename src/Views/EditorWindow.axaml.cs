@@ -152,7 +152,7 @@ public partial class EditorWindow : Window
             BackgroundImage.Stretch = Avalonia.Media.Stretch.None;
         }
     }
-    public string url = "https://www.imagehost.example";
+    public string url = Environment.GetEnvironmentVariable("PRIRAREN_UPLOAD_URL") ?? "https://www.imagehost.example";
     private double _bitmapScaleX = 1;
     private double _bitmapScaleY = 1;
 

@@ -28,7 +28,7 @@
                 DataContext = _vm;
             }
 
-            public void SetValues(string title, string text, string url)
+            public void SetValues(string title, string text, string? url = null)
             {
                 // Does nothing if DataContext no longer holds a NotificationViewModel.
                 if (DataContext is NotificationViewModel vm)
