@@ -386,7 +386,7 @@ namespace PriraRen.Views
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = "import",
-                        Arguments = $"-window root -crop {width}x{height}+{x}+{y} \"{tempPath}\"",
+                        Arguments = $"-window root -crop {width}x{height}+{x}+{y} \"png32:{tempPath}\"", // RGBA, which Skia can copy from
                         UseShellExecute = false,
                         CreateNoWindow = true
                     }
