@@ -14,8 +14,8 @@ using Xunit;
 namespace PriraRen.Tests;
 
 /// <summary>
-/// The global hotkey with real key events on the X display (DISPLAY, as tests/run.sh sets it), and
-/// the overlay's selection handed to the editor.
+/// The global hotkey with real key events on the X display, and the overlay's selection handed to the
+/// editor. tests/run.sh starts that display (Xvfb) at the size of the headless platform's screen.
 /// </summary>
 public class CaptureTests
 {
