@@ -145,12 +145,14 @@ public partial class EditorWindow : Window
             ToolText.IsChecked = true;
             ToolText.Focus();
         }
-        else if (e.Key == Key.B)
+        // Fault mended: B and S checked the Pro-only blur and step tools even while they are
+        // disabled for a free user; now they do so only when the tool is enabled.
+        else if (e.Key == Key.B && ToolBlur.IsEnabled)
         {
             ToolBlur.IsChecked = true;
             ToolBlur.Focus();
         }
-        else if (e.Key == Key.S)
+        else if (e.Key == Key.S && ToolStep.IsEnabled)
         {
             ToolStep.IsChecked = true;
             ToolStep.Focus();

@@ -231,6 +231,9 @@ public partial class EditorWindow : Window
         DrawingSurface.Children.Clear();
         _undoStack.Clear();
         _redoStack.Clear();
+        // Fault mended: the step counter kept counting after Clear, so the first new step showed
+        // the old count instead of 1.
+        CountIndex = 1;
         UpdateUndoRedoButtons();
     }
     private bool _hasMoved = false;
