@@ -355,7 +355,7 @@ public class App : Application
         }
 
         var keyPart = parts[^1].Trim();
-        // Fault mended: "Ctrl + 5" was read as virtual key 5; a lone digit is the digit key (D5, 0x35).
+        // A lone digit is the digit key ("5" is D5, 0x35), as ParseToKeyGesture reads it.
         if (keyPart.Length == 1 && char.IsDigit(keyPart[0])) keyPart = "D" + keyPart;
 
         if (uint.TryParse(keyPart, out uint scanCode))

@@ -145,8 +145,7 @@ public partial class EditorWindow : Window
             ToolText.IsChecked = true;
             ToolText.Focus();
         }
-        // Fault mended: B and S checked the Pro-only blur and step tools even while they are
-        // disabled for a free user; now they do so only when the tool is enabled.
+        // Blur and step are Pro-only: their keys work only while the tool is enabled.
         else if (e.Key == Key.B && ToolBlur.IsEnabled)
         {
             ToolBlur.IsChecked = true;

@@ -231,8 +231,7 @@ public partial class EditorWindow : Window
         DrawingSurface.Children.Clear();
         _undoStack.Clear();
         _redoStack.Clear();
-        // Fault mended: the step counter kept counting after Clear, so the first new step showed
-        // the old count instead of 1.
+        // With no steps left the next one is numbered 1 again.
         CountIndex = 1;
         UpdateUndoRedoButtons();
     }

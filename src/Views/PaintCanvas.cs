@@ -118,8 +118,7 @@ public class PaintCanvas : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
-        // Fault mended: with nothing drawn the control was not hit-testable, so presses on an
-        // empty canvas never reached it and no stroke could start.
+        // A transparent fill makes the whole control hit-testable, so a stroke can start anywhere.
         context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
 
         foreach (var stroke in _strokes)
