@@ -39,13 +39,13 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void DefaultHotkeyIsCtrlAndTheDigitKey()
+    public void The_default_hotkey_is_ctrl_and_the_digit_key()
     {
         Assert.Equal((0x0002u, 0x35u), ParseHotkey(new Settings().PrimaryHotkey));
     }
 
     [AvaloniaFact]
-    public void RecordedChordIsShownSavedAndParsed()
+    public void A_recorded_chord_is_shown_saved_and_parsed()
     {
         var window = new Window { Content = new HotkeyView(), Width = 500, Height = 200 };
         window.Show();
@@ -64,7 +64,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task S3TestConnectionFailsOnEmptyFieldOrMissingBucket()
+    public async Task S3_test_connection_fails_on_an_empty_field_or_a_missing_bucket()
     {
         Assert.NotNull(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3"));
         var s3 = new AmazonS3Model { BucketName = Bucket, Region = "us-east-1", AccessKey = "test", SecretKey = "" };
@@ -80,7 +80,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task R2TestConnectionSucceedsOnlyWithEveryFieldAndTheBucket()
+    public async Task R2_test_connection_succeeds_only_with_every_field_and_the_bucket()
     {
         Assert.NotNull(Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT"));
         var r2 = new CloudflareR2Model();
@@ -104,7 +104,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task SettingsRoundTripKeepsTheSecretEncrypted()
+    public async Task The_settings_round_trip_keeps_the_secret_encrypted()
     {
         var s3 = new AmazonS3Model { BucketName = Bucket, Region = "us-east-1", AccessKey = "test", SecretKey = "s3-secret" };
         await TestConnection(s3.TestConnectionCommand, () => s3.TestButtonText);
