@@ -16,7 +16,7 @@ public class AccountTests
     /// <summary>
     /// An unsigned token with the claims a free user's token carries, expiring after the given time.
     /// </summary>
-    public static string MakeToken(TimeSpan expiresIn, object? appMetadata = null)
+    private static string MakeToken(TimeSpan expiresIn, object? appMetadata = null)
     {
         static string Part(object value) => Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(value))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -31,7 +31,7 @@ public class AccountTests
         return $"{Part(new { alg = "HS256", typ = "JWT" })}.{Part(claims)}.signature";
     }
 
-    public static async Task SignInAsync(string accessToken)
+    private static async Task SignInAsync(string accessToken)
         => await App.CurrentApp!.ParseAuthUrl($"priraren://auth#access_token={accessToken}&refresh_token=refresh-1");
 
     [AvaloniaFact]

@@ -9,7 +9,9 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using System.Text.Json;
 using PriraRen.ViewModels;
+using PriraRen.ViewModels.Storages;
 using PriraRen.Views;
 using SkiaSharp;
 using Xunit;
@@ -113,6 +115,7 @@ public class EditorTests
         Assert.False(string.IsNullOrEmpty(host), "PRIRAREN_UPLOAD_URL is not set: start stubs/ImageHost and point it there.");
         GlobalState.AccessToken = "test-token";
         GlobalState.ExpireAt = DateTime.UtcNow.AddHours(1);
+        PrirarenViewModel.Current.SnapAutoRemove = 6;
         try
         {
             var editor = await OpenEditor();
@@ -130,6 +133,11 @@ public class EditorTests
             var slug = link![(host + "/screenshot/").Length..];
             using var uploaded = SKBitmap.Decode(await http.GetByteArrayAsync(host + "/images/" + slug + ".png"));
             Assert.Equal((400, 300), (uploaded.Width, uploaded.Height));
+            // The confirm call carries the Priraren storage's auto-remove time.
+            using var confirm = JsonDocument.Parse(File.ReadAllText(
+                System.IO.Path.Combine(Environment.GetEnvironmentVariable("IMAGEHOST_DIR")!, slug + ".json")));
+            var expiresAt = confirm.RootElement.GetProperty("expires_at").GetDateTime();
+            Assert.Equal(DateTime.UtcNow.AddMonths(6).Date, expiresAt.ToUniversalTime().Date);
         }
         finally
         {
