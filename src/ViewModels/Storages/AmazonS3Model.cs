@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Amazon;
@@ -28,12 +27,6 @@ public class AmazonS3Model : INotifyPropertyChanged
     private bool _isConnected;
     private bool _showSuccess;
     private bool _showFailure;
-
-    private static readonly string LocalSettingsPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "PriraRen",
-        "settings.json"
-    );
 
     public bool IsFreePlan => !(LoginViewModel.Current?.IsProStatus == true);
 
@@ -96,7 +89,7 @@ public class AmazonS3Model : INotifyPropertyChanged
     public AmazonS3Model()
     {
         TestConnectionCommand = new RelayCommand(async () => await TestConnection());
-        DeleteConnectionCommand = new RelayCommand(async () => await DeleteConnection());
+        DeleteConnectionCommand = new RelayCommand(DeleteConnection);
         LoadSettings();
     }
 
@@ -116,7 +109,7 @@ public class AmazonS3Model : INotifyPropertyChanged
 
             using var client = CreateClient();
             await client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = BucketName, MaxKeys = 1 });
-            await SaveSettingsAsync();
+            SaveSettings();
             new SettingsStorage().SetS3IsEnabled(true);
             IsConnected = true;
             ShowSuccess = true;
@@ -133,7 +126,7 @@ public class AmazonS3Model : INotifyPropertyChanged
         TestButtonText = "Test Connection";
     }
 
-    private async Task DeleteConnection()
+    private void DeleteConnection()
     {
         BucketName = string.Empty;
         Region = string.Empty;
@@ -142,27 +135,19 @@ public class AmazonS3Model : INotifyPropertyChanged
         IsConnected = false;
         ShowSuccess = false;
         ShowFailure = false;
-        await SaveSettingsAsync();
+        SaveSettings();
         new SettingsStorage().SetS3IsEnabled(false);
     }
 
-    private async Task SaveSettingsAsync()
+    private void SaveSettings()
     {
-        Dictionary<string, object> settings = new Dictionary<string, object>();
-        if (File.Exists(LocalSettingsPath))
-        {
-            var json = await File.ReadAllTextAsync(LocalSettingsPath);
-            settings = JsonSerializer.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
-        }
-
-        settings["S3"] = new S3Config
+        new SettingsStorage().SetS3(new S3Config
         {
             Bucket = BucketName,
             Region = Region,
             AccessKey = AccessKey,
             SecretKey = CloudflareR2Model.Encrypt(SecretKey)
-        };
-        await File.WriteAllTextAsync(LocalSettingsPath, JsonSerializer.Serialize(settings));
+        });
     }
 
     private void LoadSettings()

@@ -75,6 +75,7 @@ namespace PriraRen.ViewModels.Storages
         public void SetHasLaunchedBefore(bool value) { _settings = Load(); _settings.HasLaunchedBefore = value; Save(); }
 
         // -- S3 provider state --
+        public void SetS3(S3Config s3) { _settings = Load(); _settings.S3 = s3; Save(); }
         public bool GetS3IsEnabled() => _settings.S3.IsEnabled;
         public void SetS3IsEnabled(bool value) { _settings = Load(); _settings.S3.IsEnabled = value; Save(); }
 
