@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PriraRen.Views;
 using Xunit;
 
@@ -63,11 +64,11 @@ public class CaptureTests
         Assert.True(Fires("key ctrl+5"));
     }
 
-    private static readonly List<EditorWindow> Opened = new();
+    private static readonly List<Window> Opened = new();
 
-    static CaptureTests() => Window.WindowOpenedEvent.AddClassHandler<EditorWindow>((editor, _) => Opened.Add(editor));
+    static CaptureTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
 
-    private static List<EditorWindow> WatchEditors()
+    private static List<Window> WatchEditors()
     {
         Opened.Clear();
         return Opened;
@@ -96,7 +97,7 @@ public class CaptureTests
         overlay.MouseUp(new Point(300, 230), MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
 
-        var editor = Assert.Single(opened);
+        var editor = Assert.Single(opened.OfType<EditorWindow>());
         var cropped = (Bitmap)editor.FindControl<Image>("BackgroundImage")!.Source!;
         Assert.Equal(new PixelSize(200, 150), cropped.PixelSize);
         Assert.Equal(Pixels(screenshot, new PixelRect(100, 80, 200, 150)), Pixels(cropped, new PixelRect(0, 0, 200, 150)));
@@ -104,27 +105,43 @@ public class CaptureTests
         editor.Close();
     }
 
+    /// <summary>
+    /// Opens the overlay as the tray's Capture Area does, while a button in the main window holds the focus.
+    /// </summary>
+    private static OverlayWindow OpenOverlayFromTheTray(MainWindow main)
+    {
+        var button = main.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible);
+        button.Focus();
+        Assert.True(button.IsFocused);
+
+        var captureArea = TrayIcon.GetIcons(App.CurrentApp!)!.Single().Menu!.Items.OfType<NativeMenuItem>().First();
+        ((INativeMenuItemExporterEventsImplBridge)captureArea).RaiseClicked();
+        Dispatcher.UIThread.RunJobs();
+        return Opened.OfType<OverlayWindow>().Last();
+    }
+
     [AvaloniaFact]
-    public void Ctrl_A_opens_the_editor_on_the_whole_screen_and_Esc_opens_nothing()
+    public void Ctrl_A_opens_the_editor_on_the_whole_screen_and_Esc_opens_nothing_though_another_window_had_the_focus()
     {
         var opened = WatchEditors();
-        var overlay = new OverlayWindow();
-        overlay.Show();
+        var main = new MainWindow();
+        main.Show();
+        var overlay = OpenOverlayFromTheTray(main);
         var screenshot = (Bitmap)overlay.FindControl<Image>("FullScreenImage")!.Source!;
 
         overlay.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
         overlay.KeyRelease(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
         Dispatcher.UIThread.RunJobs();
 
-        var editor = Assert.Single(opened);
+        var editor = Assert.Single(opened.OfType<EditorWindow>());
         Assert.Equal(screenshot.PixelSize, ((Bitmap)editor.FindControl<Image>("BackgroundImage")!.Source!).PixelSize);
         editor.Close();
 
-        overlay = new OverlayWindow();
-        overlay.Show();
+        overlay = OpenOverlayFromTheTray(main);
         overlay.KeyRelease(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Dispatcher.UIThread.RunJobs();
         Assert.False(overlay.IsVisible);
-        Assert.Single(opened);
+        Assert.Single(opened.OfType<EditorWindow>());
+        main.Close();
     }
 }
