@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Windows.Input;
+using Amazon.S3;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -127,5 +128,31 @@ public class SettingsTests
         for (var i = 0; i < 100 && new SettingsStorage().GetS3IsEnabled(); i++) await Task.Delay(50);
         Assert.Equal("", new AmazonS3Model().BucketName);
         Assert.False(new SettingsStorage().GetS3IsEnabled());
+    }
+
+    [AvaloniaFact]
+    public async Task The_S3_and_R2_uploads_store_the_png_in_the_saved_bucket_and_return_its_link()
+    {
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+        var s3 = new AmazonS3Model { BucketName = Bucket, Region = "us-east-1", AccessKey = "test", SecretKey = "secret" };
+        await TestConnection(s3.TestConnectionCommand, () => s3.TestButtonText);
+        Assert.Equal($"https://{Bucket}.s3.us-east-1.amazonaws.com/s3.png", await new AmazonS3Model().UploadToS3(png, "s3.png"));
+
+        var r2 = new CloudflareR2Model();
+        await Task.Delay(300); // the constructor loads the saved R2 settings without waiting for them
+        (r2.BucketName, r2.AccountId, r2.AccessKey, r2.SecretKey, r2.PublicUrl) = (Bucket, "account", "test", "secret", "https://pub.example.com");
+        await TestConnection(r2.TestConnectionCommand, () => r2.TestButtonText);
+        Assert.Equal("https://pub.example.com/r2.png", await new CloudflareR2Model().UploadToR2(png, "r2.png"));
+
+        // S3 and R2 are the one stand-in server; each object is read back from it.
+        var config = new AmazonS3Config { ServiceURL = Environment.GetEnvironmentVariable("PRIRAREN_R2_ENDPOINT"), ForcePathStyle = true };
+        using var client = new AmazonS3Client("test", "secret", config);
+        foreach (var name in new[] { "s3.png", "r2.png" })
+        {
+            using var stored = await client.GetObjectAsync(Bucket, name);
+            using var bytes = new MemoryStream();
+            await stored.ResponseStream.CopyToAsync(bytes);
+            Assert.Equal(png, bytes.ToArray());
+        }
     }
 }
