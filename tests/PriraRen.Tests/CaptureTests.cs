@@ -68,7 +68,7 @@ public class CaptureTests
 
     static CaptureTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
 
-    private static List<Window> WatchEditors()
+    private static List<Window> WatchWindows()
     {
         Opened.Clear();
         return Opened;
@@ -87,7 +87,7 @@ public class CaptureTests
     [AvaloniaFact]
     public void A_drag_opens_one_editor_with_exactly_the_selected_pixels()
     {
-        var opened = WatchEditors();
+        var opened = WatchWindows();
         var overlay = new OverlayWindow();
         overlay.Show();
         var screenshot = (Bitmap)overlay.FindControl<Image>("FullScreenImage")!.Source!;
@@ -123,7 +123,7 @@ public class CaptureTests
     [AvaloniaFact]
     public void Ctrl_A_opens_the_editor_on_the_whole_screen_and_Esc_opens_nothing_though_another_window_had_the_focus()
     {
-        var opened = WatchEditors();
+        var opened = WatchWindows();
         var main = new MainWindow();
         main.Show();
         var overlay = OpenOverlayFromTheTray(main);
