@@ -333,7 +333,8 @@ public class App : Application
                     _hotKey = new CrossPlatformHotKey(modifiers, vkCode, () => CaptureArea(null, EventArgs.Empty));
                 }
             }
-            catch (Exception) { }
+            // A hotkey that could not be registered is not shown on the tray as if it were active.
+            catch (Exception) { if (DataContext is AppViewModel failedViewModel) failedViewModel.CaptureGesture = null; }
         }
     }
     private bool ParseHotkey(string hotkey, out uint modifiers, out uint vkCode)

@@ -131,9 +131,9 @@ public sealed class GlobalHotKey : IDisposable
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
         
-        // If no signal arrives within 1000 ms, _registered is still false and the constructor
+        // The thread signals on success, failure and exception alike; on failure the constructor
         // throws.
-        _registrationComplete.Wait(1000);
+        _registrationComplete.Wait();
         
         if (!_registered)
         {
@@ -150,7 +150,6 @@ public sealed class GlobalHotKey : IDisposable
             if (_registered)
             {
                 UnregisterHotKey(IntPtr.Zero, _id);
-                _registered = false;
             }
             // A zero id means the thread has not started running, so there is no queue to post to.
             if (_thread.IsAlive && _nativeThreadId != 0)

@@ -30,8 +30,11 @@ public static class SupabaseService
                 AutoConnectRealtime = true
             };
 
-            Client = new Client(url, key, options);
-            await Client.InitializeAsync();
+            // Published only once set up, so a failed setup can be retried and no caller gets a
+            // client that is still initializing.
+            var client = new Client(url, key, options);
+            await client.InitializeAsync();
+            Client = client;
             Console.WriteLine("Supabase initialized successfully.");
         }
         finally

@@ -6,12 +6,15 @@ namespace PriraRen.Helpers;
 public static class MacPermissionsService
 {
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CGPreflightScreenCaptureAccess();
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CGRequestScreenCaptureAccess();
 
     [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool AXIsProcessTrusted();
 
     public static bool HasScreenRecordingPermission()

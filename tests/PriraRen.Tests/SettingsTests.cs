@@ -154,5 +154,7 @@ public class SettingsTests
             await stored.ResponseStream.CopyToAsync(bytes);
             Assert.Equal(png, bytes.ToArray());
         }
+        // The settings, keys and all, stay on this machine and out of the publicly served bucket.
+        await Assert.ThrowsAsync<AmazonS3Exception>(() => client.GetObjectAsync(Bucket, "settings.json"));
     }
 }

@@ -200,6 +200,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
 
     private void UpdateS3Client()
     {
+        _s3Client?.Dispose();
         if (!string.IsNullOrEmpty(_accountId) && !string.IsNullOrEmpty(_accessKey) && !string.IsNullOrEmpty(_secretKey))
         {
             var config = new AmazonS3Config
@@ -299,13 +300,6 @@ public class CloudflareR2Model : INotifyPropertyChanged
             // Save the updated settings
             var updatedJson = JsonSerializer.Serialize(settings);
             await File.WriteAllTextAsync(LocalSettingsPath, updatedJson);
-
-            // If connected to R2, also save to R2
-            if (_s3Client != null)
-            {
-                using var updatedStream = new MemoryStream(Encoding.UTF8.GetBytes(updatedJson));
-                await UploadFileAsync("settings.json", updatedStream, "application/json");
-            }
         }
         catch (Exception ex)
         {
