@@ -42,7 +42,7 @@ public partial class EditorWindow : Window
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         // When no screen can be found, a scaling of 2 is assumed.
         var screenScaling = screen?.Scaling ?? 2;
-        var bitmap = await CaptureEditorAsync();
+        using var bitmap = await CaptureEditorAsync();
         var topLevel = TopLevel.GetTopLevel(this);
         if (topLevel is null)
             return;
@@ -245,7 +245,7 @@ public partial class EditorWindow : Window
 
                 // Recover geometry
                 double left, top;
-                if (parentGrid != null)
+                if (parentGrid != null && parentGrid != DrawingSurface)
                 {
                     left = Canvas.GetLeft(parentGrid);
                     top = Canvas.GetTop(parentGrid);
@@ -272,7 +272,6 @@ public partial class EditorWindow : Window
                 if (_drawingTool == tb)
                     _drawingTool = null;
 
-                _redoStack.Clear();
                 UpdateUndoRedoButtons();
             }
         }
@@ -341,7 +340,7 @@ public partial class EditorWindow : Window
         var width = source.PixelSize.Width;
         var height = source.PixelSize.Height;
         if (width <= 0 || height <= 0 || blockSize <= 1) return source;
-        var small = new RenderTargetBitmap(
+        using var small = new RenderTargetBitmap(
             new PixelSize(Math.Max(1, width / blockSize), Math.Max(1, height / blockSize)),
             new Vector(96, 96));
         using (var ctx = small.CreateDrawingContext(true))
@@ -462,7 +461,7 @@ public partial class EditorWindow : Window
             return;
         }
 
-        var pixelGrid = new RenderTargetBitmap(new PixelSize(alignedWidth, alignedHeight), new Vector(96, 96));
+        using var pixelGrid = new RenderTargetBitmap(new PixelSize(alignedWidth, alignedHeight), new Vector(96, 96));
         using (var ctx = pixelGrid.CreateDrawingContext(true))
         {
             for (var row = 0; row < rows; row++)

@@ -96,10 +96,10 @@ public partial class EditorWindow : Window
                     image.PixelSize.Width,
                     image.PixelSize.Height);
                 // Centers the window within the working area of its screen, falling back to the
-                // primary screen.
+                // primary screen; the working area is in pixels, so the size is scaled to match.
                 Position = new PixelPoint(
-                    scr.WorkingArea.X + (int)((scr.WorkingArea.Width - Width) / 2),
-                    scr.WorkingArea.Y + (int)((scr.WorkingArea.Height - Height) / 2));
+                    scr.WorkingArea.X + (int)((scr.WorkingArea.Width - Width * scr.Scaling) / 2),
+                    scr.WorkingArea.Y + (int)((scr.WorkingArea.Height - Height * scr.Scaling) / 2));
             }
 
         };
@@ -188,10 +188,10 @@ public partial class EditorWindow : Window
             DateTime? expireAt = GlobalState.ExpireAt;
 
             Console.WriteLine(GlobalState.ExpireAt.ToString()+"Hello");
-            // Reloads the session only when the token is empty or the current time is at least 10
-            // minutes past ExpireAt.
+            // Reloads the session when the token is empty, has expired or expires within 10
+            // minutes.
             if (string.IsNullOrEmpty(GlobalState.AccessToken) || 
-                (expireAt.HasValue && DateTime.UtcNow.AddMinutes(-10.0) >= expireAt.Value))
+                (expireAt.HasValue && DateTime.UtcNow.AddMinutes(10.0) >= expireAt.Value))
             {
                 await SessionService.LoadSessionIntoGlobal();
                 // If loading brings no token, the stored session is removed and setup stops.
@@ -419,7 +419,7 @@ public partial class EditorWindow : Window
         loading.Show();
 
         this.Hide();
-        RenderTargetBitmap bmp = await CaptureEditorAsync();
+        using RenderTargetBitmap bmp = await CaptureEditorAsync();
         byte[] pngBytes = CompressBitmapToPng(bmp, scaleToLogical: true, screenScaling: screenScaling);
         PriraRen.ViewModels.Storages.AmazonS3Model model = new();
         string imageName = GenerateImageName();
@@ -453,7 +453,7 @@ public partial class EditorWindow : Window
         loading.Topmost = false;
         loading.Show();
 
-        RenderTargetBitmap bmp = await CaptureEditorAsync();
+        using RenderTargetBitmap bmp = await CaptureEditorAsync();
         byte[] pngBytes = CompressBitmapToPng(bmp, scaleToLogical: true, screenScaling: screenScaling);
         PriraRen.ViewModels.Storages.CloudflareR2Model model = new();
         string imageName = GenerateImageName();
@@ -545,7 +545,7 @@ public partial class EditorWindow : Window
         this.Hide();
         loading.Show();
 
-        RenderTargetBitmap bmp = await CaptureEditorAsync();
+        using RenderTargetBitmap bmp = await CaptureEditorAsync();
         // Web uploads keep the full pixel size, unlike the S3 and R2 uploads.
         byte[] pngBytes = CompressBitmapToPng(bmp, scaleToLogical: false, screenScaling: screenScaling);
         long fileSize = pngBytes.Length;
@@ -581,7 +581,10 @@ public partial class EditorWindow : Window
         using var content = new StreamContent(ms);
         content.Headers.ContentType = new MediaTypeHeaderValue("image/png");
 
-        var putResp = await SharedHttpClient.PutAsync(presignedUrl.Response.url!, content);
+        HttpResponseMessage putResp;
+        // A PUT that gets no answer takes the failure path below, like one that is refused.
+        try { putResp = await SharedHttpClient.PutAsync(presignedUrl.Response.url!, content); }
+        catch (Exception ex) { putResp = new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable) { Content = new StringContent(ex.Message) }; }
         if (putResp.IsSuccessStatusCode)
         {
             // The confirm call is not awaited; the share link is built from the slug and copied

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -159,12 +161,45 @@ public class EditorTests
             Assert.Equal("Upload failed", shown.NotificationTitle);
             Assert.False(string.IsNullOrEmpty(shown.NotificationText));
             Assert.True(editor.IsVisible);
+
+            // The presign answers, but the server it names for the PUT is unreachable.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var presign = new HttpListener();
+            presign.Prefixes.Add($"http://127.0.0.1:{port}/");
+            presign.Start();
+            _ = presign.GetContextAsync().ContinueWith(request =>
+            {
+                using var response = request.Result.Response;
+                response.OutputStream.Write(JsonSerializer.SerializeToUtf8Bytes(
+                    new { url = "http://127.0.0.1:9/put", image_url = "http://127.0.0.1:9/i.png", slug = "s" }));
+            });
+            editor.url = $"http://127.0.0.1:{port}";
+            shown = await WaitForNotification(() => editor.UploadImage(editor, new RoutedEventArgs()));
+            Assert.Equal("Upload failed", shown.NotificationTitle);
+            Assert.True(editor.IsVisible);
             editor.Close();
         }
         finally
         {
             GlobalState.AccessToken = null;
         }
+    }
+
+    [AvaloniaFact]
+    public async Task A_session_that_expired_minutes_ago_is_reloaded_when_the_editor_opens()
+    {
+        GlobalState.AccessToken = "expired-token";
+        GlobalState.RefreshToken = "refresh-1";
+        GlobalState.ExpireAt = DateTime.UtcNow.AddMinutes(-5);
+        SessionService.SaveCurrentSession();
+
+        var editor = await OpenEditor();
+        // The saved session no longer holds, so it is dropped instead of uploading with it.
+        Assert.Null(GlobalState.AccessToken);
+        editor.Close();
     }
 
     [Fact]
