@@ -138,6 +138,16 @@ namespace PriraRen.Views
         [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
         private static extern CGRect objc_msgSend_CGRect(IntPtr receiver, IntPtr selector);
 
+        // On x86_64 a CGRect comes back through memory, which takes objc_msgSend_stret; arm64 has
+        // no such variant and returns it from plain objc_msgSend.
+        [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend_stret")]
+        private static extern CGRect objc_msgSend_stret_CGRect(IntPtr receiver, IntPtr selector);
+
+        private static CGRect GetCGRect(IntPtr receiver, IntPtr selector) =>
+            RuntimeInformation.ProcessArchitecture == Architecture.X64
+                ? objc_msgSend_stret_CGRect(receiver, selector)
+                : objc_msgSend_CGRect(receiver, selector);
+
         [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
         private static extern IntPtr objc_msgSend_retPtr_nuint(IntPtr receiver, IntPtr selector, nuint index);
 
@@ -185,6 +195,7 @@ namespace PriraRen.Views
         private nuint _originalPresentationOptions = 0;
         private bool _presentationOptionsChanged = false;
         private CGRect _currentScreenFrame = new();
+        private double _mainScreenHeight;
 
         /// <summary>
         /// Raised with a rectangle in canvas DIPs relative to the window.
@@ -197,7 +208,6 @@ namespace PriraRen.Views
             set
             {
                 if (ReferenceEquals(_zoomSource, value)) return;
-                _zoomSource = value;
                 // Update the direct property so bound controls are notified
                 SetAndRaise(ZoomSourceProperty, ref _zoomSource, value);
                 OnPropertyChanged(nameof(ZoomSource));
@@ -298,11 +308,12 @@ namespace PriraRen.Views
 
         private static Bitmap CaptureRegionMacOS(int x, int y, int width, int height)
         {
-            string tempPath = System.IO.Path.GetTempFileName() + ".png";
+            string tempFile = System.IO.Path.GetTempFileName();
+            string tempPath = tempFile + ".png";
 
             try
             {
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -339,6 +350,7 @@ namespace PriraRen.Views
             }
             finally
             {
+                try { System.IO.File.Delete(tempFile); } catch { }
                 if (System.IO.File.Exists(tempPath))
                 {
                     try { System.IO.File.Delete(tempPath); } catch { }
@@ -377,11 +389,12 @@ namespace PriraRen.Views
 
         private static Bitmap CaptureRegionLinux(int x, int y, int width, int height)
         {
-            string tempPath = System.IO.Path.GetTempFileName() + ".png";
+            string tempFile = System.IO.Path.GetTempFileName();
+            string tempPath = tempFile + ".png";
 
             try
             {
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -404,6 +417,7 @@ namespace PriraRen.Views
             }
             finally
             {
+                try { System.IO.File.Delete(tempFile); } catch { }
                 if (System.IO.File.Exists(tempPath))
                 {
                     try { System.IO.File.Delete(tempPath); } catch { }
@@ -641,7 +655,9 @@ namespace PriraRen.Views
                 if (_currentScreenFrame.Width > 0 && _currentScreenFrame.Height > 0)
                 {
                     captureX = (int)_currentScreenFrame.X;
-                    captureY = 0; // MacOS full screen capture starts at Y=0
+                    // Cocoa's Y grows upwards from the main screen's bottom; screencapture's grows
+                    // downwards from its top.
+                    captureY = (int)(_mainScreenHeight - _currentScreenFrame.Y - _currentScreenFrame.Height);
                     // Use the logical dimensions for capture - the screencapture tool will handle native resolution
                     captureWidth = (int)_currentScreenFrame.Width;
                     captureHeight = (int)_currentScreenFrame.Height;
@@ -654,8 +670,9 @@ namespace PriraRen.Views
                     var macFrame = GetMacOSFullScreenFrame();
                     if (macFrame.HasValue)
                     {
-                        // In this fallback captureY stays 0, as in the main path.
+                        // Y is flipped as in the main path.
                         captureX = (int)macFrame.Value.x;
+                        captureY = (int)(_mainScreenHeight - macFrame.Value.y - macFrame.Value.height);
 
                         captureWidth = (int)macFrame.Value.width;
                         captureHeight = (int)macFrame.Value.height;
@@ -876,7 +893,7 @@ namespace PriraRen.Views
                 {
                     IntPtr NSEvent = objc_getClass("NSEvent");
                     IntPtr selMouseLocation = sel_registerName("mouseLocation");
-                    CGRect pt = objc_msgSend_mouseLocation(NSEvent, selMouseLocation);
+                    CGPoint pt = objc_msgSend_mouseLocation(NSEvent, selMouseLocation);
 
                     // Without a detected screen frame there is nothing to convert against, so the
                     // method falls through and returns false.
@@ -1091,6 +1108,9 @@ namespace PriraRen.Views
             // and its DPI will match the source bitmap's DPI.
             var cropped = CropToBitmap(_screenshot, clamped);
 
+            // The previous sample is released; the renderer keeps its own reference while it
+            // still draws it.
+            (ZoomImage.Source as IDisposable)?.Dispose();
             ZoomImage.Source = cropped;
             // The color is sampled on every move, even while the picker is hidden, so _pickerColor
             // is already current when an Alt-click copies it.
@@ -1194,7 +1214,7 @@ namespace PriraRen.Views
 
             // Create a 1x1 WriteableBitmap with the same pixel format/DPI as the captured screenshot,
             // then copy that single pixel into it.
-            WriteableBitmap wb = new WriteableBitmap(new PixelSize(1, 1), _screenshot.Dpi, _screenshot.Format);
+            using WriteableBitmap wb = new WriteableBitmap(new PixelSize(1, 1), _screenshot.Dpi, _screenshot.Format);
             using (var fb = wb.Lock())
             {
                 // Copies exactly one pixel into the 1 × 1 buffer. The buffer size passed is one
@@ -1492,9 +1512,9 @@ namespace PriraRen.Views
             }
         }
 
-        // NSEvent.mouseLocation - returns CGPoint; read into the first two doubles
+        // NSEvent.mouseLocation - returns a CGPoint, which comes back in registers
         [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
-        private static extern CGRect objc_msgSend_mouseLocation(IntPtr receiver, IntPtr selector);
+        private static extern CGPoint objc_msgSend_mouseLocation(IntPtr receiver, IntPtr selector);
 
 
         // Method to hide menu bar and dock on macOS
@@ -1648,6 +1668,12 @@ namespace PriraRen.Views
             public double Height;
         }
 
+        private struct CGPoint
+        {
+            public double X;
+            public double Y;
+        }
+
         /// <summary>
         /// Two 32-bit ints, matching the Win32 POINT layout used by GetCursorPos.
         /// </summary>
@@ -1685,6 +1711,8 @@ namespace PriraRen.Views
 
                 IntPtr selObjectAtIndex = sel_registerName("objectAtIndex:");
                 IntPtr selFrame = sel_registerName("frame");
+                // The first screen is the main one, whose top is Y 0 for screencapture.
+                _mainScreenHeight = GetCGRect(objc_msgSend_retPtr_nuint(screens, selObjectAtIndex, (nuint)0), selFrame).Height;
 
                 // Find the screen containing the mouse
                 IntPtr targetScreen = IntPtr.Zero;
@@ -1697,7 +1725,7 @@ namespace PriraRen.Views
                     var screen = objc_msgSend_retPtr_nuint(screens, selObjectAtIndex, i);
                     if (screen != IntPtr.Zero)
                     {
-                        var frame = objc_msgSend_CGRect(screen, selFrame);
+                        var frame = GetCGRect(screen, selFrame);
                         // Check if mouse is within this screen's bounds
                         if (mouseLoc.X >= frame.X && mouseLoc.X < frame.X + frame.Width &&
                             mouseLoc.Y >= frame.Y && mouseLoc.Y < frame.Y + frame.Height)
@@ -1716,7 +1744,7 @@ namespace PriraRen.Views
                     targetScreen = objc_msgSend_retPtr_nuint(screens, selObjectAtIndex, (nuint)0);
                     if (targetScreen != IntPtr.Zero)
                     {
-                        targetFrame = objc_msgSend_CGRect(targetScreen, selFrame);
+                        targetFrame = GetCGRect(targetScreen, selFrame);
                         Console.WriteLine($"[OverlayWindow] Fallback to main screen: x={targetFrame.X}, y={targetFrame.Y}, w={targetFrame.Width}, h={targetFrame.Height}");
                     }
                 }
