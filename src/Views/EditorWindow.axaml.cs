@@ -428,7 +428,19 @@ public partial class EditorWindow : Window
         // The clipboard is taken from the loading window because the editor is already hidden.
         var clipboard = TopLevel.GetTopLevel(loading)?.Clipboard;
 
-        string response = await uploadTask;
+        string response;
+        // An upload that fails shows the failure and the editor again, as the web upload does.
+        try { response = await uploadTask; }
+        catch (Exception ex)
+        {
+            loading.Close();
+            Notification failWindow = new Notification();
+            failWindow.SetValues("Upload failed", ex.Message, null);
+            GetPosition(failWindow, screen);
+            failWindow.Show();
+            this.Show();
+            return;
+        }
 
         if (clipboard != null) await clipboard.SetTextAsync(response);
         loading.Close();
@@ -460,7 +472,19 @@ public partial class EditorWindow : Window
         Task<string> uploadTask = model.UploadToR2(pngBytes, imageName);
         var clipboard = TopLevel.GetTopLevel(loading)?.Clipboard;
 
-        string response = await uploadTask;
+        string response;
+        // An upload that fails shows the failure and the editor again, as the web upload does.
+        try { response = await uploadTask; }
+        catch (Exception ex)
+        {
+            loading.Close();
+            Notification failWindow = new Notification();
+            failWindow.SetValues("Upload failed", ex.Message, null);
+            GetPosition(failWindow, screen);
+            failWindow.Show();
+            this.Show();
+            return;
+        }
 
         if (clipboard != null) await clipboard.SetTextAsync(response);
         loading.Close();

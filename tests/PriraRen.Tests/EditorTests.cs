@@ -180,6 +180,19 @@ public class EditorTests
             shown = await WaitForNotification(() => editor.UploadImage(editor, new RoutedEventArgs()));
             Assert.Equal("Upload failed", shown.NotificationTitle);
             Assert.True(editor.IsVisible);
+
+            // So do S3 and R2 uploads that fail, here on an endpoint they can't use.
+            foreach (var (variable, upload) in new (string, Action)[] {
+                ("AWS_ENDPOINT_URL_S3", () => editor.UploadS3(editor, new RoutedEventArgs())),
+                ("PRIRAREN_R2_ENDPOINT", () => editor.UploadR2(editor, new RoutedEventArgs())) })
+            {
+                var endpoint = Environment.GetEnvironmentVariable(variable);
+                Environment.SetEnvironmentVariable(variable, "http://127.0.0.1:9");
+                try { shown = await WaitForNotification(upload); }
+                finally { Environment.SetEnvironmentVariable(variable, endpoint); }
+                Assert.Equal("Upload failed", shown.NotificationTitle);
+                Assert.True(editor.IsVisible);
+            }
             editor.Close();
         }
         finally
