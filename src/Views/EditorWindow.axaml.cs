@@ -433,12 +433,7 @@ public partial class EditorWindow : Window
         try { response = await uploadTask; }
         catch (Exception ex)
         {
-            loading.Close();
-            Notification failWindow = new Notification();
-            failWindow.SetValues("Upload failed", ex.Message, null);
-            GetPosition(failWindow, screen);
-            failWindow.Show();
-            this.Show();
+            ShowUploadFailed(loading, ex.Message, screen);
             return;
         }
 
@@ -477,12 +472,7 @@ public partial class EditorWindow : Window
         try { response = await uploadTask; }
         catch (Exception ex)
         {
-            loading.Close();
-            Notification failWindow = new Notification();
-            failWindow.SetValues("Upload failed", ex.Message, null);
-            GetPosition(failWindow, screen);
-            failWindow.Show();
-            this.Show();
+            ShowUploadFailed(loading, ex.Message, screen);
             return;
         }
 
@@ -496,6 +486,20 @@ public partial class EditorWindow : Window
         GetPosition(resultWindow, screen);
         resultWindow.Show();
         Close();
+    }
+
+    /// <summary>
+    /// Closes the loading window, tells of the failure and shows the editor again, so the user can
+    /// retry without losing the markup.
+    /// </summary>
+    private void ShowUploadFailed(Loading loading, string error, Screen? screen)
+    {
+        loading.Close();
+        Notification failWindow = new Notification();
+        failWindow.SetValues("Upload failed", error, null);
+        GetPosition(failWindow, screen);
+        failWindow.Show();
+        this.Show();
     }
 
     /// <summary>
