@@ -249,7 +249,7 @@ namespace PriraRen.Views
                 else if (ToolStep != null && ToolStep.IsChecked == true)
                 {
                     // A corner radius above half the 25-unit size rounds the Border into a circle.
-                    var grid = new Border()
+                    var stepMarker = new Border()
                     {
                         Width = 25, Height = 25, 
 
@@ -260,9 +260,9 @@ namespace PriraRen.Views
                         IsHitTestVisible = true,
                         Tag = "step"
                     };
-                    var tbox = new TextBlock()
+                    var stepNumber = new TextBlock()
                     {
-                        Text = CountIndex.ToString(),
+                        Text = _nextStepNumber.ToString(),
                         Foreground = (lineColor == Colors.White) ? Brushes.Black : Brushes.White,
                         Background = Brushes.Transparent,
                         IsHitTestVisible = true,
@@ -274,18 +274,18 @@ namespace PriraRen.Views
                         Padding = new Thickness(0)
                     };  
                     
-                    grid.Child = tbox;
+                    stepMarker.Child = stepNumber;
                     
                     // This centres the marker on the press point. A press at (100, 60) gives left
                     // 87.5 and top 47.5.
-                    Canvas.SetLeft(grid, _startPoint.X - grid.Width / 2);  
-                    Canvas.SetTop(grid, _startPoint.Y - grid.Height / 2);  
+                    Canvas.SetLeft(stepMarker, _startPoint.X - stepMarker.Width / 2);  
+                    Canvas.SetTop(stepMarker, _startPoint.Y - stepMarker.Height / 2);  
                     
-                    DrawingSurface.Children.Add(grid);
-                    _drawingTool = grid;
+                    DrawingSurface.Children.Add(stepMarker);
+                    _drawingTool = stepMarker;
                     // The number shown is the value before the increment, so each marker takes the
                     // next number.
-                    CountIndex++;
+                    _nextStepNumber++;
                 }
                 e.Handled = true;
             }

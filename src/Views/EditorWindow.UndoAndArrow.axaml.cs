@@ -32,7 +32,7 @@ public partial class EditorWindow : Window
         {
             // Border entries step the numbered-step counter back, never below 1, so the next step
             // reuses the freed number.
-            CountIndex = Math.Max(1, CountIndex - 1);
+            _nextStepNumber = Math.Max(1, _nextStepNumber - 1);
         }
 
         // Ensure removed for undo
@@ -67,7 +67,7 @@ public partial class EditorWindow : Window
         }
         if (childToRedo is Border)
         {
-            CountIndex = Math.Max(1, CountIndex + 1);
+            _nextStepNumber = Math.Max(1, _nextStepNumber + 1);
         }
 
         // Ensure added for redo
@@ -128,7 +128,7 @@ public partial class EditorWindow : Window
         };
         Canvas.SetLeft(canvas, 0);
         Canvas.SetTop(canvas, 0);
-        var arrowHead = new Path
+        var arrowBody = new Path
         {
             Fill = new SolidColorBrush(color),
             Stroke = null,
@@ -150,22 +150,22 @@ public partial class EditorWindow : Window
             IsHitTestVisible = false,
             IsVisible = false
         };
-        var arrowVisual = new Path
+        var headTemplate = new Path
         {
             Data = Geometry.Parse("M362.039,0c2.97,3.843,4.98,7.845,6.876,12.286.32,.734,.64,1.469,.97,2.226,.7,1.612,1.398,3.225,2.094,4.839,1.955,4.533,3.929,9.057,5.901,13.583,.425,.979,.851,1.958,1.289,2.967,4.833,11.104,9.745,22.174,14.657,33.243,2.66,5.993,5.317,11.986,7.974,17.979,.524,1.184,1.049,2.368,1.59,3.587,5.087,11.478,10.154,22.963,15.217,34.451,7.569,17.17,15.158,34.331,22.76,51.486,.516,1.163,1.031,2.327,1.562,3.525,3.678,8.297,7.355,16.594,11.034,24.891,4.198,9.472,8.397,18.944,12.595,28.417,.516,1.164,1.032,2.328,1.563,3.527,7.514,16.957,15.009,33.923,22.491,50.894,7.138,16.192,14.297,32.374,21.466,48.551,.515,1.164,1.031,2.327,1.562,3.526,3.677,8.297,7.355,16.594,11.033,24.891,44.21,99.73,44.21,99.73,60.104,136.472-25.723-8.783-50.025-18.998-74.29-29.301-6.802-2.888-14.51-6.162-22.459-9.538-17.337-7.344-39.465-16.688-69.452-29.243-21.283-9.041-25.425-11.821-25.425-11.821-8.132-61.401-26.251-199.848-31.112-234.76-3.696,26.528-9.635,72.921-16.794,127.81-5.492,41.804-11.613,88.697-13.029,101.196-8.053,10.991-17.541,13.775-25.409,17.016-44.957,18.834-84.378,35.539-111.974,47.215-18.032,7.632-36.069,15.251-54.119,22.84,10.253-28.173,33.844-81.577,76.5-178.058,25.191-56.834,72.273-163.332,118.02-266.661,14.47-32.873,20.801-47.367,26.805-58.035Z")
         }; 
         // The head starts transparent and gets its color from UpdateArrowCanvas.
-        arrowVisual.Fill = new SolidColorBrush(new Color(0x00, 0x00, 0x00, 0x00));
-        arrowVisual.Stroke = new SolidColorBrush(new Color(0x00, 0x00, 0x00, 0x00));
+        headTemplate.Fill = new SolidColorBrush(Colors.Transparent);
+        headTemplate.Stroke = new SolidColorBrush(Colors.Transparent);
         // The transform group assumes a pivot at the path's own origin; Avalonia's default centre
         // origin would shift the head off the end point.
-        arrowVisual.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Relative);
-        arrowVisual.StrokeThickness = 1;
-        arrowVisual.IsHitTestVisible = false;
-        canvas.Children.Add(arrowHead);
+        headTemplate.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Relative);
+        headTemplate.StrokeThickness = 1;
+        headTemplate.IsHitTestVisible = false;
+        canvas.Children.Add(arrowBody);
         canvas.Children.Add(startEllipse);
         canvas.Children.Add(endDot);
-        canvas.Children.Add(arrowVisual);
+        canvas.Children.Add(headTemplate);
         // The first update has to run here; until then the paths have no geometry.
         UpdateArrowCanvas(canvas, start, end, color, thickness);
         return canvas;
@@ -178,26 +178,21 @@ public partial class EditorWindow : Window
         if (canvas.Children.Count < 4) return;
 
         // Obtain named references with flexible typing (migration safety)
-        Path? head = null;
-        var raw0 = canvas.Children[0];
-        if (raw0 is Path ph) head = ph;
-        else if (raw0 is Line)
+        Path? body = null;
+        if (canvas.Children[0] is Path bodyPath) body = bodyPath;
+        else if (canvas.Children[0] is Line)
         {
-            // Replace legacy line with arrowhead path if needed
-            var newHead = new Path { Fill = new SolidColorBrush(color), Stroke = null, IsHitTestVisible = false };
-            head = newHead;
-            // Replace the legacy Line (index 0) with a new arrowhead Path
-            canvas.Children[0] = newHead;
+            // Replace a legacy Line (index 0) with a new body Path
+            var newBody = new Path { Fill = new SolidColorBrush(color), Stroke = null, IsHitTestVisible = false };
+            body = newBody;
+            canvas.Children[0] = newBody;
         }
 
-        if (head is null) return;
+        if (body is null) return;
 
-        var raw1 = canvas.Children[1];
-        if (raw1 is not Ellipse startEllipse) return;
-        var raw2 = canvas.Children[2];
-        if (raw2 is not Ellipse endDot) return;
-        var raw3 = canvas.Children[3];
-        if (raw3 is not Path template) return;
+        if (canvas.Children[1] is not Ellipse startEllipse) return;
+        if (canvas.Children[2] is not Ellipse endDot) return;
+        if (canvas.Children[3] is not Path headTemplate) return;
 
         var dx = end.X - start.X;
         var dy = end.Y - start.Y;
@@ -220,9 +215,9 @@ public partial class EditorWindow : Window
         transform.Children.Add(new ScaleTransform(scale, scale));
         transform.Children.Add(new RotateTransform(angle));
         transform.Children.Add(new TranslateTransform(end.X, end.Y));
-        template.RenderTransform = transform;
-        template.Fill = new SolidColorBrush(color);
-        template.Stroke = new SolidColorBrush(color);
+        headTemplate.RenderTransform = transform;
+        headTemplate.Fill = new SolidColorBrush(color);
+        headTemplate.Stroke = new SolidColorBrush(color);
 
         double distance = Math.Sqrt(dx * dx + dy * dy);
 
@@ -260,7 +255,7 @@ public partial class EditorWindow : Window
                 ctx.LineTo(new Point(start.X - dotW / 2.0, start.Y + dotW / 2.0));
                 ctx.EndFigure(true);
             }
-            head.Data = geo;
+            body.Data = geo;
             startEllipse.Width = startEllipse.Height = dotW;
             Canvas.SetLeft(startEllipse, start.X - dotW / 2.0);
             Canvas.SetTop(startEllipse, start.Y - dotW / 2.0);
@@ -293,7 +288,7 @@ public partial class EditorWindow : Window
                 ctx.EndFigure(true);
             }
 
-            head.Data = geo;
+            body.Data = geo;
 
             startEllipse.Width = startEllipse.Height = dotW;
             Canvas.SetLeft(startEllipse, start.X - dotW / 2.0);
@@ -308,11 +303,11 @@ public partial class EditorWindow : Window
         }
 
 
-        head.Fill = new SolidColorBrush(color);
-        head.IsHitTestVisible = false;
+        body.Fill = new SolidColorBrush(color);
+        body.IsHitTestVisible = false;
         // Ensure child visuals also use the selected color (safety)
-        template.Fill = new SolidColorBrush(color);
-        template.Stroke = new SolidColorBrush(color);
+        headTemplate.Fill = new SolidColorBrush(color);
+        headTemplate.Stroke = new SolidColorBrush(color);
 
         startEllipse.Fill = new SolidColorBrush(color);
         endDot.Fill = new SolidColorBrush(color);

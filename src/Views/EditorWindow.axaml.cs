@@ -213,7 +213,7 @@ public partial class EditorWindow : Window
             Console.WriteLine("Token is missing or expired. Attempting to refresh...");
         }
     }
-    private int CountIndex = 1;
+    private int _nextStepNumber = 1;
     private readonly Stack<Control> _undoStack = new();
     private readonly Stack<Control> _redoStack = new();
     private Control? _drawingTool;
@@ -232,7 +232,7 @@ public partial class EditorWindow : Window
         _undoStack.Clear();
         _redoStack.Clear();
         // With no steps left the next one is numbered 1 again.
-        CountIndex = 1;
+        _nextStepNumber = 1;
         UpdateUndoRedoButtons();
     }
     private bool _hasMoved = false;

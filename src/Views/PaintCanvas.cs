@@ -274,8 +274,8 @@ public class PaintCanvas : Control
     {
         var left = Math.Min(a.X, b.X);
         var top = Math.Min(a.Y, b.Y);
-        var right = Math.Abs(a.X - b.X);
-        var bottom = Math.Abs(a.Y - b.Y);
-        return new Rect(left, top, right, bottom);
+        var width = Math.Abs(a.X - b.X);
+        var height = Math.Abs(a.Y - b.Y);
+        return new Rect(left, top, width, height);
     }
 }
