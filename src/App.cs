@@ -52,21 +52,21 @@ public class App : Application
 
     public void UpdateMenuUI()
     {
-        var myTray = TrayIcon.GetIcons(this).FirstOrDefault();
-        if (myTray?.Menu == null) return;
+        var trayIcon = TrayIcon.GetIcons(this).FirstOrDefault();
+        if (trayIcon?.Menu == null) return;
 
-        var targetMenu = myTray.Menu.Items
+        var previousCaptureItem = trayIcon.Menu.Items
             .OfType<NativeMenuItem>()
             .FirstOrDefault(x => x.Header?.ToString() == "Previous Capture");
 
-        if (targetMenu != null)
+        if (previousCaptureItem != null)
         {
-            if (targetMenu.Menu == null) targetMenu.Menu = new NativeMenu();
-            targetMenu.Menu.Items.Clear();
+            if (previousCaptureItem.Menu == null) previousCaptureItem.Menu = new NativeMenu();
+            previousCaptureItem.Menu.Items.Clear();
 
             if (_history == null || _history.Count == 0)
             {
-                targetMenu.Menu.Items.Add(new NativeMenuItem { Header = "No captures yet", IsEnabled = false });
+                previousCaptureItem.Menu.Items.Add(new NativeMenuItem { Header = "No captures yet", IsEnabled = false });
                 return;
             }
 
@@ -77,7 +77,7 @@ public class App : Application
                     Header = $"🔗 {link.Time:HH:mm:ss}"
                 };
                 item.Click += (s, e) => OpenUrl(link.Url);
-                targetMenu.Menu.Items.Add(item);
+                previousCaptureItem.Menu.Items.Add(item);
             }
         }
     }
@@ -359,9 +359,9 @@ public class App : Application
         // A lone digit is the digit key ("5" is D5, 0x35), as ParseToKeyGesture reads it.
         if (keyPart.Length == 1 && char.IsDigit(keyPart[0])) keyPart = "D" + keyPart;
 
-        if (uint.TryParse(keyPart, out uint scanCode))
+        if (uint.TryParse(keyPart, out uint parsedVkCode))
         {
-            vkCode = scanCode;
+            vkCode = parsedVkCode;
             return true;
         }
         else if (Enum.TryParse<Key>(keyPart, true, out var key))

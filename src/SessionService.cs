@@ -60,8 +60,8 @@ public static class SessionService
 
             var jsonBytes = Convert.FromBase64String(payloadSegment);
             using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(jsonBytes));
-            var appMetadataElement = doc.RootElement;
-            if (appMetadataElement.TryGetProperty("app_metadata", out var appMeta))
+            var payload = doc.RootElement;
+            if (payload.TryGetProperty("app_metadata", out var appMeta))
             {
                 var options = new JsonSerializerOptions
                 {

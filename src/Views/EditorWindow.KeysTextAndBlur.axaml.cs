@@ -67,10 +67,10 @@ public partial class EditorWindow : Window
 
             await using var stream = await file.OpenWriteAsync();
             await stream.WriteAsync(pngData);
-            var notifiWindow = new Notification();
-            notifiWindow.SetValues("Saved Image", "Save to Destination.");
-            GetPosition(notifiWindow, screen);
-            notifiWindow.Show();
+            var resultWindow = new Notification();
+            resultWindow.SetValues("Saved Image", "Save to Destination.");
+            PlaceAtBottomRight(resultWindow, screen);
+            resultWindow.Show();
             Close();
         }
     }

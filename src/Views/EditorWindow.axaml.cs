@@ -415,7 +415,7 @@ public partial class EditorWindow : Window
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         var screenScaling = screen?.Scaling ?? 2.0;
         Loading loading = new Loading();
-        GetPosition(loading, screen);
+        PlaceAtBottomRight(loading, screen);
         loading.Show();
 
         this.Hide();
@@ -443,7 +443,7 @@ public partial class EditorWindow : Window
 
         Notification resultWindow = new Notification();
         resultWindow.SetValues("Uploaded to S3", "Clipboard copied. Tap to view.", response);
-        GetPosition(resultWindow, screen);
+        PlaceAtBottomRight(resultWindow, screen);
         resultWindow.Show();
         Close();
     }
@@ -453,7 +453,7 @@ public partial class EditorWindow : Window
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         var screenScaling = screen?.Scaling ?? 2.0;
         Loading loading = new Loading();
-        GetPosition(loading, screen);
+        PlaceAtBottomRight(loading, screen);
         Topmost = false;
 
         this.Hide();
@@ -483,7 +483,7 @@ public partial class EditorWindow : Window
 
         Notification resultWindow = new Notification();
         resultWindow.SetValues("Uploaded to R2", "Clipboard copied. Tap to view.", response);
-        GetPosition(resultWindow, screen);
+        PlaceAtBottomRight(resultWindow, screen);
         resultWindow.Show();
         Close();
     }
@@ -497,7 +497,7 @@ public partial class EditorWindow : Window
         loading.Close();
         Notification failWindow = new Notification();
         failWindow.SetValues("Upload failed", error, null);
-        GetPosition(failWindow, screen);
+        PlaceAtBottomRight(failWindow, screen);
         failWindow.Show();
         this.Show();
     }
@@ -507,7 +507,7 @@ public partial class EditorWindow : Window
     /// multiplied by Scaling because WorkingArea is in pixels, e.g. a 300-wide window at scale 2
     /// sits 640 px from the right edge. A null screen leaves the position unchanged.
     /// </summary>
-    public void GetPosition(Window view, Screen screen)
+    public void PlaceAtBottomRight(Window view, Screen screen)
     {
         if (screen != null)
         {
@@ -555,7 +555,7 @@ public partial class EditorWindow : Window
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         var screenScaling = screen?.Scaling ?? 2.0;
         Loading loading = new Loading();
-        GetPosition(loading, screen);
+        PlaceAtBottomRight(loading, screen);
         
         this.Topmost = false;
 
@@ -595,10 +595,10 @@ public partial class EditorWindow : Window
         {
             loading.Close();
             var errorMsg = presignedUrl.Error ?? "URL response is invalid.";
-            Notification FailWindow = new Notification();
-            FailWindow.SetValues("Upload failed", errorMsg, null);
-            GetPosition(FailWindow, screen);
-            FailWindow.Show();
+            Notification failWindow = new Notification();
+            failWindow.SetValues("Upload failed", errorMsg, null);
+            PlaceAtBottomRight(failWindow, screen);
+            failWindow.Show();
             // The editor is shown again on failure so the user can retry without losing the
             // markup.
             this.Show();
@@ -617,7 +617,7 @@ public partial class EditorWindow : Window
         {
             // The confirm call is not awaited; the share link is built from the slug and copied
             // right away.
-            Task<string> pageSlugTask = SendDataAfterUpdate(
+            Task<string> pageSlugTask = SendDataAfterUpload(
                 presignedUrl.Response.slug!,
                 presignedUrl.Response.image_url!, token!, TitleTextBox.Text, fileSize);
 
@@ -629,7 +629,7 @@ public partial class EditorWindow : Window
 
             Notification resultWindow = new Notification();
             resultWindow.SetValues("Uploaded", "Clipboard copied. Tap to view.", url+"/screenshot/" + presignedUrl.Response.slug);
-            GetPosition(resultWindow, screen);
+            PlaceAtBottomRight(resultWindow, screen);
             resultWindow.Show();
             Close();
             return;
@@ -638,17 +638,17 @@ public partial class EditorWindow : Window
         {
             string error = await putResp.Content.ReadAsStringAsync();
             loading.Close();
-            Notification FailWindow = new Notification();
-            FailWindow.SetValues("Upload failed", error, null);
-            GetPosition(FailWindow, screen);
-            FailWindow.Show();
+            Notification failWindow = new Notification();
+            failWindow.SetValues("Upload failed", error, null);
+            PlaceAtBottomRight(failWindow, screen);
+            failWindow.Show();
             this.Show();
             return;
         }
 
     }
 
-    public async Task<string> SendDataAfterUpdate(string slug, string imageUrl, string token, string title,
+    public async Task<string> SendDataAfterUpload(string slug, string imageUrl, string token, string title,
         long fileSize)
     {
         // SnapAutoRemove is a month count; 0 sends a null expires_at, and 3 sends a time three
@@ -690,7 +690,7 @@ public partial class EditorWindow : Window
 
         Notification resultWindow = new Notification();
         resultWindow.SetValues("Copied", "Clipboard copied.", null);
-        GetPosition(resultWindow, screen);
+        PlaceAtBottomRight(resultWindow, screen);
         resultWindow.Show();
         Close();
     }

@@ -435,12 +435,12 @@ namespace PriraRen.Views
             // The union can contain areas no monitor covers. Example: (0, 0, 1920, 1080) and
             // (1920, 0, 2560, 1440) give (0, 0, 4480, 1440), and the strip under the smaller
             // screen is captured too.
-            var left = screens.All[0].Bounds;
+            var union = screens.All[0].Bounds;
             for (int i = 1; i < screens.All.Count; i++)
             {
-                left = left.Union(screens.All[i].Bounds);
+                union = union.Union(screens.All[i].Bounds);
             }
-            return left;
+            return union;
         }
 
         public OverlayWindow()
@@ -1236,7 +1236,7 @@ namespace PriraRen.Views
             }
         }
 
-        public void GetPosition(Window view, Avalonia.Platform.Screen screen)
+        public void PlaceAtBottomRight(Window view, Avalonia.Platform.Screen screen)
         {
             if (screen != null)
             {
@@ -1277,7 +1277,7 @@ namespace PriraRen.Views
                 // The notification goes to this overlay's screen, or to the primary screen.
                 var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
 
-                GetPosition(win, screen);
+                PlaceAtBottomRight(win, screen);
                 win.Cursor = new Cursor(StandardCursorType.Arrow);
                 // On macOS this also runs ShowSystemCursor, which releases every hide counted so
                 // far.
@@ -1409,17 +1409,17 @@ namespace PriraRen.Views
                 // mask hidden.
                 if (_screenshot != null && rect.Width > 0 && rect.Height > 0)
                 {
-                    var editorHost = this.Position;
+                    var overlayOrigin = this.Position;
                     // Convert to pixel coordinates for cropping
-                    int cropX = editorHost.X + (int)Math.Max(0, Math.Floor(rect.X * _scaling));
-                    int cropY = editorHost.Y + (int)Math.Max(0, Math.Floor(rect.Y * _scaling));
+                    int cropX = overlayOrigin.X + (int)Math.Max(0, Math.Floor(rect.X * _scaling));
+                    int cropY = overlayOrigin.Y + (int)Math.Max(0, Math.Floor(rect.Y * _scaling));
                     // Size is floored, and never drops below one pixel: a 0.4 DIP width at scaling
                     // 2 gives floor(0.8) = 0, which is raised to 1.
                     int cropW = Math.Max(1, (int)Math.Floor(rect.Width * _scaling));
                     int cropH = Math.Max(1, (int)Math.Floor(rect.Height * _scaling));
 
                     // Crop uses PIXEL coordinates relative to the screenshot (which is in pixels)
-                    var cropped = CropBitmap(_screenshot, cropX - editorHost.X, cropY - editorHost.Y, cropW, cropH);
+                    var cropped = CropBitmap(_screenshot, cropX - overlayOrigin.X, cropY - overlayOrigin.Y, cropW, cropH);
 
                     // Find the screen where the crop's center is
                     int centerX = cropX + cropW / 2;
