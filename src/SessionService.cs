@@ -144,12 +144,12 @@ public static class SessionService
             if (data != null)
             {
                 // Check if tokens are not null before using them
-                if (data?.AccessToken == null || data?.RefreshToken == null)
+                if (data.AccessToken == null || data.RefreshToken == null)
                     throw new Exception("Access token is null.");
 
                 // State takes its tokens from the returned session, which may differ from
                 // those saved.
-                var session = await supabase.Auth.SetSession(data?.AccessToken, data?.RefreshToken);
+                var session = await supabase.Auth.SetSession(data.AccessToken, data.RefreshToken);
                 Console.WriteLine("Session restored from disk." + session);
 
                 // A rejected or expired session removes the file and clears the signed-in

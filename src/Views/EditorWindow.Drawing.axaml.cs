@@ -52,7 +52,6 @@ namespace PriraRen.Views
 
                 // Record start point.
                 _startPoint = e.GetPosition(DrawingSurface);
-                _startPoint = e.GetPosition(DrawingSurface);
 
                 // If text tool is active, create a TextBox for editing (with shadow)
                 if (ToolText != null && ToolText.IsChecked == true)

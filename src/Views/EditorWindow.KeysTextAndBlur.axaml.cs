@@ -46,8 +46,7 @@ public partial class EditorWindow : Window
         var topLevel = TopLevel.GetTopLevel(this);
         if (topLevel is null)
             return;
-        var sp = topLevel.StorageProvider;
-        var file = await sp.SaveFilePickerAsync(
+        var file = await topLevel.StorageProvider.SaveFilePickerAsync(
             new FilePickerSaveOptions
             {
                 Title = " Save Screenshot",
@@ -186,7 +185,7 @@ public partial class EditorWindow : Window
                 return;
 
             // If the TextBox is wrapped in a Grid, remove the Grid instead
-            var parentGrid = (tb.Parent as Control);
+            var parentGrid = tb.Parent as Control;
             if (parentGrid != null && DrawingSurface.Children.Contains(parentGrid))
             {
                 DrawingSurface.Children.Remove(parentGrid);

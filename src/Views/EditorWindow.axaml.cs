@@ -200,8 +200,6 @@ public partial class EditorWindow : Window
                     SessionService.RemoveSession();
                     return;
                 }
-                var token = GlobalState.AccessToken;
-                expireAt = GlobalState.ExpireAt;
             }
         }
         catch (Exception)
@@ -277,7 +275,7 @@ public partial class EditorWindow : Window
                 if (pixelSize.Width > 2000 || pixelSize.Height > 1500)
                 {
                     scaling = 2.0;
-                    Console.WriteLine($"Forcing 2x scaling for high-res image: {pixelSize.Width}x{pixelSize.Height} -> {(int)(pixelSize.Width/2)}x{(int)(pixelSize.Height/2)}");
+                    Console.WriteLine($"Forcing 2x scaling for high-res image: {pixelSize.Width}x{pixelSize.Height} -> {pixelSize.Width/2}x{pixelSize.Height/2}");
                 }
             }
             
@@ -406,8 +404,7 @@ public partial class EditorWindow : Window
         if (combined.Length < 20)
             combined = combined.PadRight(20, '0');
 
-        string final = combined.Substring(0, 20);
-        return final;
+        return combined.Substring(0, 20);
     }
 
     public async void UploadS3(object sender, RoutedEventArgs e)
@@ -421,7 +418,7 @@ public partial class EditorWindow : Window
         this.Hide();
         using RenderTargetBitmap bmp = await CaptureEditorAsync();
         byte[] pngBytes = CompressBitmapToPng(bmp, scaleToLogical: true, screenScaling: screenScaling);
-        PriraRen.ViewModels.Storages.AmazonS3Model model = new();
+        AmazonS3Model model = new();
         string imageName = GenerateImageName();
         // The upload starts before the clipboard lookup; its result is awaited below.
         Task<string> uploadTask = model.UploadToS3(pngBytes, imageName);
@@ -462,7 +459,7 @@ public partial class EditorWindow : Window
 
         using RenderTargetBitmap bmp = await CaptureEditorAsync();
         byte[] pngBytes = CompressBitmapToPng(bmp, scaleToLogical: true, screenScaling: screenScaling);
-        PriraRen.ViewModels.Storages.CloudflareR2Model model = new();
+        CloudflareR2Model model = new();
         string imageName = GenerateImageName();
         Task<string> uploadTask = model.UploadToR2(pngBytes, imageName);
         var clipboard = TopLevel.GetTopLevel(loading)?.Clipboard;
@@ -664,7 +661,7 @@ public partial class EditorWindow : Window
             created_at = DateTime.UtcNow.ToString("o"),
             expires_at = monthsToAdd != 0
                 ? DateTime.UtcNow.AddMonths(monthsToAdd).ToString("o")
-                : (string?)null
+                : null
         };
 
         var json = JsonSerializer.Serialize(data);

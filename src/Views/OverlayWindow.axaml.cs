@@ -957,8 +957,8 @@ namespace PriraRen.Views
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
                     // macOS: cursor position is in window/canvas coordinates
-                    cursorX = Math.Max(0, Math.Min((double)initialPos.X, PART_Canvas.Width));
-                    cursorY = Math.Max(0, Math.Min((double)initialPos.Y, PART_Canvas.Height));
+                    cursorX = Math.Max(0, Math.Min(initialPos.X, PART_Canvas.Width));
+                    cursorY = Math.Max(0, Math.Min(initialPos.Y, PART_Canvas.Height));
                 }
                 else
                 {
@@ -1162,11 +1162,10 @@ namespace PriraRen.Views
             {
                 // Min and Abs normalise the rectangle, so dragging up or left works. Example:
                 // start (300, 200) and pointer (100, 250) give x 100, y 200, w 200, h 50.
-                var current = pos;
-                var x = Math.Min(_startPoint.X, current.X);
-                var y = Math.Min(_startPoint.Y, current.Y);
-                var w = Math.Abs(current.X - _startPoint.X);
-                var h = Math.Abs(current.Y - _startPoint.Y);
+                var x = Math.Min(_startPoint.X, pos.X);
+                var y = Math.Min(_startPoint.Y, pos.Y);
+                var w = Math.Abs(pos.X - _startPoint.X);
+                var h = Math.Abs(pos.Y - _startPoint.Y);
 
                 Canvas.SetLeft(SelectionRect, x);
                 Canvas.SetTop(SelectionRect, y);

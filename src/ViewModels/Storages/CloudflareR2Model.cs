@@ -191,8 +191,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
 
             TestConnectionCommand = new RelayCommand(async () => await TestS3Connection());
             DeleteConnectionCommand = new RelayCommand(async () => await DeleteConnection());
-            SettingsStorage settings = new SettingsStorage();
-            IsEnabled = settings.GetR2IsEnabled();
+            IsEnabled = new SettingsStorage().GetR2IsEnabled();
 
             // Load settings on startup
             LoadSettingsAsync();
@@ -241,8 +240,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
         };
         await _s3Client.ListObjectsV2Async(request);
         await SaveSettingsAsync();
-        SettingsStorage settings = new SettingsStorage();
-        settings.SetR2IsEnabled(true);
+        new SettingsStorage().SetR2IsEnabled(true);
         IsEnabled = true;
         TestButtonText = "Test Connection";
         IsConnected = true;
@@ -251,8 +249,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
     catch (Exception ex)
     {
         Console.WriteLine(ex);
-        SettingsStorage settings = new SettingsStorage();
-        settings.SetR2IsEnabled(false);
+        new SettingsStorage().SetR2IsEnabled(false);
         IsEnabled = false;
         IsConnected = false;
         IsNotConnected = true;
@@ -269,8 +266,7 @@ public class CloudflareR2Model : INotifyPropertyChanged
         PublicUrl = string.Empty;
         IsConnected = false;
         IsNotConnected = false;
-        SettingsStorage settings = new SettingsStorage();
-        settings.SetR2IsEnabled(false);
+        new SettingsStorage().SetR2IsEnabled(false);
         IsEnabled = false;
         await SaveSettingsAsync();
     }

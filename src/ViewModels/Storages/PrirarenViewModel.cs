@@ -56,8 +56,7 @@ public class PrirarenViewModel : System.ComponentModel.INotifyPropertyChanged
     public PrirarenViewModel()
     {
         // Initialize SnapAutoRemove from the stored setting
-        var snapAutoRemove = _settingsStorage.GetSnapAutoRemove();
-        SnapAutoRemove = snapAutoRemove;
+        SnapAutoRemove = _settingsStorage.GetSnapAutoRemove();
         SelectedSnapAutoRemoveOption =
             SnapAutoRemoveOptions.FirstOrDefault(opt => opt.Value == SnapAutoRemove);
     }
