@@ -12,7 +12,7 @@ namespace PriraRen;
 
 class Program
 {
-    private const string AppGuid = "PriraRen_Unique_Protocol_Mutex";
+    private const string InstanceName = "PriraRen_Unique_Protocol_Mutex";
     private static Mutex? _mutex = null;
 
     [STAThread]
@@ -26,7 +26,7 @@ class Program
         bool createdNew;
         // Initially owned, named mutex; createdNew is false when another copy already holds it.
         // The same name is reused as the pipe name.
-        _mutex = new Mutex(true, AppGuid, out createdNew);
+        _mutex = new Mutex(true, InstanceName, out createdNew);
 
         // Register protocol handler if missing
         if (!IsProtocolRegistered())
@@ -104,7 +104,7 @@ class Program
 
     private static void SendArgsToFirstInstance(string arg)
     {
-        using var client = new NamedPipeClientStream(".", AppGuid, PipeDirection.Out);
+        using var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
         try
         {
             // Throws if the first copy is not listening within 1s; the error is logged and the
@@ -128,7 +128,7 @@ class Program
             {
                 // Each pipe instance serves one client, so a fresh one is made per message; only
                 // the first line is read.
-                using var server = new NamedPipeServerStream(AppGuid, PipeDirection.In);
+                using var server = new NamedPipeServerStream(InstanceName, PipeDirection.In);
                 server.WaitForConnection();
                 using var reader = new StreamReader(server);
                 string? receivedUrl = reader.ReadLine();
