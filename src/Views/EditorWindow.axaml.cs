@@ -590,15 +590,7 @@ public partial class EditorWindow : Window
             presignedUrl.Response.url == null || presignedUrl.Response.image_url == null ||
             presignedUrl.Response.slug == null)
         {
-            loading.Close();
-            var errorMsg = presignedUrl.Error ?? "URL response is invalid.";
-            Notification failWindow = new Notification();
-            failWindow.SetValues("Upload failed", errorMsg, null);
-            PlaceAtBottomRight(failWindow, screen);
-            failWindow.Show();
-            // The editor is shown again on failure so the user can retry without losing the
-            // markup.
-            this.Show();
+            ShowUploadFailed(loading, presignedUrl.Error ?? "URL response is invalid.", screen);
             return;
         }
 
@@ -633,13 +625,7 @@ public partial class EditorWindow : Window
         }
         else
         {
-            string error = await putResp.Content.ReadAsStringAsync();
-            loading.Close();
-            Notification failWindow = new Notification();
-            failWindow.SetValues("Upload failed", error, null);
-            PlaceAtBottomRight(failWindow, screen);
-            failWindow.Show();
-            this.Show();
+            ShowUploadFailed(loading, await putResp.Content.ReadAsStringAsync(), screen);
             return;
         }
 
